@@ -97,7 +97,7 @@ namespace KitchenDisplaySystem
 				// Clearing storeUri keeps reporting off even if the failure came after it was
 				// assigned.
 				storeUri = null;
-				KdsLog.Error("Старт", "Не удалось настроить отправку ошибок в GlitchTip", ex, logToFile: false);
+				KdsLog.Error("Старт", "Не удалось настроить отправку ошибок в GlitchTip", ex, report: false);
 			}
 		}
 

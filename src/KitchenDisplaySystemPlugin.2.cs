@@ -7,7 +7,6 @@
  * PluginButtons to close and dispose itself.
  */
 using Fluent;
-using KitchenDisplaySystem.Db;
 using KitchenDisplaySystem.Properties;
 using Newtonsoft.Json;
 using Resto.Front.Api;
@@ -87,7 +86,7 @@ namespace KitchenDisplaySystem
             }
             catch (Exception e)
             {
-                KdsLog.Error("QR", "Ошибка при открытии окна с QR-настройками", e, sendToWeb: true);
+                KdsLog.Error("QR", "Ошибка при открытии окна с QR-настройками", e, report: true);
             }
         }
 

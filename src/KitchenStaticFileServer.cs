@@ -182,7 +182,7 @@ namespace KitchenDisplaySystem
             }
             catch (Exception ex)
             {
-                KdsLog.Error("Веб-клиент", "Сбой обработки запроса веб-клиента", ex, sendToWeb: true);
+                KdsLog.Error("Веб-клиент", "Сбой обработки запроса веб-клиента", ex, report: true);
                 try
                 {
                     // Setting the status can throw again if the headers were already sent, which

@@ -91,7 +91,7 @@ namespace KitchenDisplaySystem
             {
                 lastReason = reason;
                 repeats    = 0;
-                KdsLog.Error(area, reason, ex, sendToWeb: notificationKey == null);
+                KdsLog.Error(area, reason, ex, report: notificationKey == null);
                 if (notificationKey != null)
                     Notify(notificationKey);
                 return;
