@@ -138,6 +138,8 @@ namespace KitchenDisplaySystem
             var request = context.Request;
             var method = request.HttpMethod;
             var path = request.Url.AbsolutePath;
+            // Read before the answer is sent: a closed connection no longer knows the client.
+            var client = request.RemoteEndPoint?.Address.ToString();
             var stopwatch = Stopwatch.StartNew();
             var status = 200;
             var hadUpdates = false;
@@ -200,7 +202,6 @@ namespace KitchenDisplaySystem
 
             await Respond(context.Response, status, body);
             stopwatch.Stop();
-            var client = request.RemoteEndPoint?.Address.ToString();
             if (RequestStats.IsPolling(method, path))
                 stats.Record(client, method, path, status, stopwatch.ElapsedMilliseconds, hadUpdates, error);
             else
