@@ -107,6 +107,13 @@ namespace KitchenDisplaySystem.Tests
             return disposable;
         }
 
+        /// <summary>Disposes what the test owns before the test ends, and once only.</summary>
+        protected void Stop(IDisposable disposable)
+        {
+            Disposables.Remove(disposable);
+            disposable.Dispose();
+        }
+
         protected IikoServerStandIn StartIikoServer(int port)
             => Own(new IikoServerStandIn(port, Path.Combine(Folder, "iiko-data.json")));
 
@@ -170,6 +177,11 @@ namespace KitchenDisplaySystem.Tests
             listener.Stop();
             return port;
         }
+
+        /// <summary>The plugin's Russian messages, loaded the way the plugin loads them.</summary>
+        internal static TranslationService Russian()
+            => new TranslationService(new[] { (Fluent.Net.MessageContext)typeof(KitchenDisplaySystemPlugin)
+                .GetMethod("GetMessages", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { "ru" }) });
 
         protected static T Static<T>(Type type, string name)
             => (T)type.GetField(name, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
