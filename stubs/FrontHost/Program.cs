@@ -1,9 +1,8 @@
 /*
  * Stand-in for the iikoFront cash register program, which can't run here. Like the cash register,
- * it runs the plugin in an application domain of its own whose configuration is the plugin's
- * .dll.config, sets PluginContext, finds the IFrontPlugin class in KitchenDisplaySystemPlugin.dll
- * in the plugin's folder (this program's folder) and creates it; on quit it disposes the plugin and
- * ends the process. Typed commands play the cashier: list and press the plugins menu buttons, read
+ * it sets PluginContext, finds the IFrontPlugin class in KitchenDisplaySystemPlugin.dll in the
+ * plugin's folder (this program's folder) and creates it; on quit it disposes the plugin and ends
+ * the process. Typed commands play the cashier: list and press the plugins menu buttons, read
  * the data file again.
  *
  * Usage: mono FrontHost.exe [data file] [configs directory]
@@ -24,20 +23,12 @@ namespace FrontHost
         public static int Main(string[] args)
         {
             var folder = AppDomain.CurrentDomain.BaseDirectory;
-            var pluginPath = Path.Combine(folder, PluginFileName);
-            if (AppDomain.CurrentDomain.IsDefaultAppDomain())
-            {
-                var setup = new AppDomainSetup { ApplicationBase = folder, ConfigurationFile = pluginPath + ".config" };
-                return AppDomain.CreateDomain("KitchenDisplaySystem", null, setup)
-                    .ExecuteAssembly(Assembly.GetExecutingAssembly().Location, args);
-            }
-
             Console.OutputEncoding = new UTF8Encoding(false);
             var front = new FrontStandIn(
                 Path.GetFullPath(args.Length > 0 ? args[0] : Path.Combine(folder, "sample-data.json")),
                 Path.GetFullPath(args.Length > 1 ? args[1] : Path.Combine(folder, "configs")));
             PluginContext.Initialize(front, front, front, front);
-            var pluginType = Assembly.LoadFrom(pluginPath).GetTypes()
+            var pluginType = Assembly.LoadFrom(Path.Combine(folder, PluginFileName)).GetTypes()
                 .First(t => typeof(IFrontPlugin).IsAssignableFrom(t) && !t.IsAbstract);
             var plugin = (IFrontPlugin)Activator.CreateInstance(pluginType);
 
