@@ -190,7 +190,8 @@ namespace KitchenDisplaySystem
             {
                 (status, error, body) = (502, ex.Code, new { code = ex.Code, message = ex.UserMessage });
             }
-            catch (Exception ex) when (ex is ArgumentException || ex is FormatException || ex is JsonException)
+            // A recipe asked for without productId, or a body that is not the JSON asked for.
+            catch (Exception ex) when (ex is ArgumentException || ex is JsonException)
             {
                 (status, error, body) = (400, ex.Message, new { code = "bad_request", message = ex.Message });
             }
@@ -293,7 +294,13 @@ namespace KitchenDisplaySystem
 
         /// <summary>An empty date means today; any other form than yyyy-MM-dd is a bad request.</summary>
         private static DateTime ParseDate(string value)
-            => string.IsNullOrEmpty(value) ? DateTime.Today : DateTime.ParseExact(value, "yyyy-MM-dd", CultureInfo.InvariantCulture);
+        {
+            if (string.IsNullOrEmpty(value))
+                return DateTime.Today;
+            if (!DateTime.TryParseExact(value, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var date))
+                throw new HttpError(400, "bad_request", "Дата не в виде yyyy-MM-dd: " + value);
+            return date;
+        }
 
         private string NextRequestId()
             => Interlocked.Increment(ref lastRequestId).ToString(CultureInfo.InvariantCulture);

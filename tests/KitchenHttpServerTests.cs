@@ -1,8 +1,10 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Threading;
 using FrontHost;
 using Newtonsoft.Json.Linq;
 using Resto.Front.Api.Data.Kitchen;
@@ -83,10 +85,14 @@ namespace KitchenDisplaySystem.Tests
             Assert.Equal(revision + 2, (long)GetJson(Url + "/update?revision=" + revision)["revision"]);
         }
 
-        /// <summary>Refuses the first status changes, as the cash register does for an order changed meanwhile.</summary>
+        /// <summary>
+        /// Refuses the first status changes, as the cash register does for an order changed
+        /// meanwhile, or fails on each.
+        /// </summary>
         private sealed class ConflictingFront : FrontStandIn
         {
             public int Refusals;
+            public bool Fails;
 
             public ConflictingFront(string dataFile, string configsDirectory) : base(dataFile, configsDirectory)
             {
@@ -94,7 +100,8 @@ namespace KitchenDisplaySystem.Tests
 
             public override bool ChangeKitchenOrderItemsProcessingStatus(IKitchenOrder order, IReadOnlyList<IKitchenOrderCookingItem> cookingItems,
                 IReadOnlyList<IKitchenOrderModifierItem> separateModifiers, KitchenOrderItemProcessingStatus newStatus)
-                => Refusals-- <= 0 && base.ChangeKitchenOrderItemsProcessingStatus(order, cookingItems, separateModifiers, newStatus);
+                => Fails ? throw new InvalidOperationException("касса недоступна")
+                    : Refusals-- <= 0 && base.ChangeKitchenOrderItemsProcessingStatus(order, cookingItems, separateModifiers, newStatus);
         }
 
         [Theory]
@@ -107,6 +114,21 @@ namespace KitchenDisplaySystem.Tests
             Assert.Equal(status, Send(HttpMethod.Post, Url + "/orders", StatusChange(Order12, Borsch, "Served")).Status);
             Assert.Equal(result, (string)GetJson(Url + "/orders")["orders"][0]["items"][0]["status"]);
             Assert.Equal(1, Log.Count("Заказ 12 изменился на кассе, статус ставим повторно."));
+        }
+
+        [Fact]
+        public void UnexpectedFailureIsAnswered500AndReportedOnce()
+        {
+            var glitchTip = StartGlitchTip();
+            UseFront(new ConflictingFront(DataFile(), ConfigsDir) { Fails = true });
+            StartServers();
+            Assert.Equal(500, Send(HttpMethod.Post, Url + "/orders", StatusChange(Order12, Borsch, "Served")).Status);
+            Assert.Equal(500, Send(HttpMethod.Post, Url + "/orders", StatusChange(Order12, SourCream, "Served")).Status);
+
+            Assert.Equal(2, Log.Count("ERROR [Экраны] Сбой обработки запроса POST /orders"));
+            Assert.Equal("[Экраны] Сбой обработки запроса POST /orders", (string)WaitFor(() => glitchTip.Events.SingleOrDefault())["message"]["formatted"]);
+            Thread.Sleep(300);
+            Assert.Single(glitchTip.Events);
         }
 
         [Theory]
@@ -126,7 +148,7 @@ namespace KitchenDisplaySystem.Tests
             var json = JObject.Parse(answer.Body);
             Assert.Equal((status, code), (answer.Status, (string)json["code"]));
             Assert.False(string.IsNullOrWhiteSpace((string)json["message"]));
-            Assert.Equal(0, Log.Count("ERROR"));
+            Assert.Empty(Log.Lines.Where(l => l.StartsWith("ERROR")));
         }
 
         [Fact]

@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Threading;
-using ServerStandIns;
 using Xunit;
 
 namespace KitchenDisplaySystem.Tests
@@ -32,14 +31,6 @@ namespace KitchenDisplaySystem.Tests
             WriteEntitiesDb((HotKitchen.ToString(), true), (Bar.ToString(), false));
             Assert.Empty(KitchenScreenSections.Hidden(new[] { (HotKitchen, "Горячий цех"), (Bar, "Бар") }));
             Assert.Equal(1, Log.Count("WARN [Отделения] Не удалось прочитать признак кухонного экрана"));
-        }
-
-        private GlitchTipStandIn StartGlitchTip()
-        {
-            var port = FreePort();
-            var glitchTip = Own(new GlitchTipStandIn(port, "pubkey"));
-            ErrorReporter.Configure(new Config.ErrorReportingSettings { Dsn = $"http://pubkey@127.0.0.1:{port}/7" });
-            return glitchTip;
         }
 
         [Theory]

@@ -117,6 +117,15 @@ namespace KitchenDisplaySystem.Tests
         protected IikoServerStandIn StartIikoServer(int port)
             => Own(new IikoServerStandIn(port, Path.Combine(Folder, "iiko-data.json")));
 
+        /// <summary>Starts the GlitchTip stand-in and points error reporting at it.</summary>
+        protected GlitchTipStandIn StartGlitchTip()
+        {
+            var port = FreePort();
+            var glitchTip = Own(new GlitchTipStandIn(port, "pubkey"));
+            ErrorReporter.Configure(new Config.ErrorReportingSettings { Dsn = $"http://pubkey@127.0.0.1:{port}/7" });
+            return glitchTip;
+        }
+
         /// <summary>Points the plugin at a server the way the cash register does: its config.xml.</summary>
         protected void WriteCashConfig(string serverUrl)
             => File.WriteAllText(Path.Combine(ConfigsDir, "config.xml"), $"<config><serverUrl>{serverUrl}</serverUrl></config>");
