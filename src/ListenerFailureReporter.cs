@@ -86,7 +86,7 @@ namespace KitchenDisplaySystem
             var reason = Describe(ex, out var notificationKey);
 
             // A new reason resets the count and is logged at once. Causes that also get a
-            // notification are logged with sendToWeb off.
+            // notification are logged with report off.
             if (reason != lastReason)
             {
                 lastReason = reason;
