@@ -148,7 +148,7 @@ namespace KitchenDisplaySystem.Tests
             var json = JObject.Parse(answer.Body);
             Assert.Equal((status, code), (answer.Status, (string)json["code"]));
             Assert.False(string.IsNullOrWhiteSpace((string)json["message"]));
-            Assert.Empty(Log.Lines.Where(l => l.StartsWith("ERROR")));
+            Assert.DoesNotContain(Log.Lines, l => l.StartsWith("ERROR"));
         }
 
         [Fact]
