@@ -42,6 +42,9 @@ namespace KitchenDisplaySystem
         /// clears it.
         /// </summary>
         private bool                         needShowQRSettings;
+        /// <summary>
+        /// Dispose sets this flag to end the STA thread loop.
+        /// </summary>
         private bool                         needCloseQRSettings;
 
         private TranslationService l10n;
@@ -79,8 +82,10 @@ namespace KitchenDisplaySystem
                 if (settingsThread == null)
                 {
                     settingsThread = new Thread(EntryPoint);
-                    // Windows Forms dialogs require a single-threaded apartment thread.
+                    // Windows Forms dialogs require a single-threaded apartment thread. As a
+                    // background thread it does not keep the process alive.
                     settingsThread.SetApartmentState(ApartmentState.STA);
+                    settingsThread.IsBackground = true;
                     settingsThread.Start();
                 }
             }
@@ -112,7 +117,7 @@ namespace KitchenDisplaySystem
 
         private void EntryPoint()
         {
-            while (true)
+            while (!needCloseQRSettings)
             {
                 // ShowDialog blocks this loop until the form closes. A click made while the window
                 // is open is therefore picked up after it closes, and the window opens again.
@@ -130,10 +135,12 @@ namespace KitchenDisplaySystem
                     }
                     catch (InvalidOperationException ex)
                     {
+                        KdsLog.Error("QR", "Не удалось показать окно с QR-кодом", ex);
                     }
                 }
 
-                // Sets the poll interval for the flag; the loop has no exit condition.
+                // Sets the poll interval for the flag; the loop ends once Dispose sets
+                // needCloseQRSettings.
                 Thread.Sleep(200);
             }
         }
@@ -154,6 +161,7 @@ namespace KitchenDisplaySystem
 
         public void Dispose()
         {
+            needCloseQRSettings = true;
             subscriptions.Dispose();
         }
     }
@@ -289,6 +297,14 @@ namespace KitchenDisplaySystem
             writer.Renderer = new ZXing.Rendering.BitmapRenderer { Foreground = Color.Black };
 
             return writer.Write($"{{\"ip\":\"{ip}\", \"port\": {port}}}");
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            // The PictureBox does not dispose its image, so the QR bitmap is released here.
+            if (disposing)
+                pictureBoxQr.Image?.Dispose();
+            base.Dispose(disposing);
         }
 
         public void setVisible(bool state)

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 using ZXing;
@@ -46,6 +47,7 @@ namespace KitchenDisplaySystem.Tests
 
             Front.MenuButtons[0].Callback((Front, null));
             var form = WaitFor(() => Application.OpenForms.Cast<Form>().SingleOrDefault());
+            var thread = (Thread)form.Invoke(new Func<Thread>(() => Thread.CurrentThread));
             var code = (string)form.Invoke(new Func<string>(() =>
                 new BarcodeReader().Decode((Bitmap)form.Controls.OfType<PictureBox>().Single().Image).Text));
             Assert.Equal($"{{\"ip\":\"{KitchenDisplaySystemPlugin.GetLocalIPAddress()}\", \"port\": {Port}}}", code);
@@ -62,6 +64,11 @@ namespace KitchenDisplaySystem.Tests
             again.Invoke(new Action(() => typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)
                 .Invoke(picture, new object[] { EventArgs.Empty })));
             WaitFor(() => Application.OpenForms.Count == 0);
+
+            // Dispose ends the window's thread, which never keeps the process alive.
+            Stop(plugin);
+            Assert.True(thread.IsBackground);
+            Assert.True(thread.Join(5000));
         }
 
         [Fact]
