@@ -79,7 +79,7 @@ namespace KitchenDisplaySystem
 			try
 			{
 				KdsLog.Info("Настройки", "Загрузка настроек плагина из " + ConfigFilePath);
-				using (FileStream fileStream = new FileStream(ConfigFilePath, FileMode.Open))
+				using (FileStream fileStream = new FileStream(ConfigFilePath, FileMode.Open, FileAccess.Read))
 				{
 					using (StreamReader streamReader = new StreamReader(fileStream))
 					{
