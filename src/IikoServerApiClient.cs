@@ -1004,10 +1004,10 @@ namespace KitchenDisplaySystem
                 }
 
                 // For an existing key, the value is replaced and the key moves to the front before
-                // the limit is enforced.
+                // the limit is enforced; the count does not grow, so only entries above the limit go.
                 entry.result = result.Clone();
                 MoveCacheEntryToFront(cacheKey, entry);
-                TrimRecipeCacheForInsert(maxEntries);
+                TrimRecipeCacheForInsert(maxEntries + 1);
             }
         }
 
@@ -1312,6 +1312,7 @@ namespace KitchenDisplaySystem
                 httpClient.Dispose();
                 authLock.Dispose();
                 productCatalogLock.Dispose();
+                chartProductsLock.Dispose();
             }
         }
 
