@@ -329,6 +329,7 @@ namespace KitchenDisplaySystem
             {
                 // The screen went away before the answer was written.
                 KdsLog.Debug(Area, "Ответ не отправлен: " + ex.Message);
+                response.Abort();
             }
         }
 

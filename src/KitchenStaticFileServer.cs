@@ -185,13 +185,13 @@ namespace KitchenDisplaySystem
                 KdsLog.Error("Веб-клиент", "Сбой обработки запроса веб-клиента", ex, report: true);
                 try
                 {
-                    // Setting the status can throw again if the headers were already sent, which
-                    // is why an empty catch wraps it.
+                    // Setting the status can throw again if the headers were already sent; the
+                    // connection is then aborted so that it is not left open.
                     response.StatusCode = 500;
                     SetHeaders(response);
                     response.Close();
                 }
-                catch { }
+                catch { response.Abort(); }
             }
         }
 
