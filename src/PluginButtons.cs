@@ -53,22 +53,18 @@ namespace KitchenDisplaySystem
         {
             this.l10n = l10n;
 
-            l10n.GetString("window-ip-title");
-
             // The main window of the host process is passed as the owner of the modal QR dialog.
             mainWindow = Control.FromHandle(Process.GetCurrentProcess().MainWindowHandle);
 
             subscriptions = new CompositeDisposable();
 
             subscriptions.Add(PluginContext.Operations.AddButtonToPluginsMenu(l10n.GetString("plbtn-qr", TranslationService.Args(
-                        "plugin",            "KitchenDisplaySystem")),
+                        "plugin",            KitchenDisplaySystemPlugin.PLUGIN_NAME)),
                 x => ShowQROnClick()));
 
             subscriptions.Add(PluginContext.Operations.AddButtonToPluginsMenu(l10n.GetString("plbtn-ip", TranslationService.Args(
-                        "plugin",            "KitchenDisplaySystem")),
+                        "plugin",            KitchenDisplaySystemPlugin.PLUGIN_NAME)),
                 x => x.Item1.ShowOkPopup(l10n.GetString("window-ip-title"), GetLocalIPList())));
-
-            this.l10n = l10n;
         }
 
         public void ShowQROnClick()
@@ -108,7 +104,7 @@ namespace KitchenDisplaySystem
             {
                 if (ip.AddressFamily == AddressFamily.InterNetwork)
                 {
-                    ipList += ($"{ip.ToString()}:{Settings.Default.SOCKET_PORT}\n");
+                    ipList += $"{ip}:{Settings.Default.SOCKET_PORT}\n";
                 }
             }
 
@@ -126,7 +122,6 @@ namespace KitchenDisplaySystem
                     needShowQRSettings = false;
                     settingsForm       = new QrSettingsForm(this, l10n);
                     settingsForm.MinimumSize = new Size(64, 64);
-                    settingsForm.setVisible(true);
                     try
                     {
                         settingsForm.setVisible(true);
@@ -147,11 +142,6 @@ namespace KitchenDisplaySystem
 
         public void CloseSettingsForm()
         {
-            if (settingsThread != null)
-            {
-                var x = settingsThread.ThreadState;
-            }
-
             // Called from the form's own click handlers on the STA thread; closing the form ends
             // ShowDialog in EntryPoint.
             settingsForm.Close();
@@ -226,7 +216,7 @@ namespace KitchenDisplaySystem
             labelControl.Bounds            = new Rectangle(0, 0, qrFormWidth, 50);
             labelControl.Name              = "labelControl1";
             labelControl.TabIndex          = 0;
-            labelControl.Text              = l10n.GetString("window-qr-title", TranslationService.Args("plugin", "KitchenDisplaySystem"));
+            labelControl.Text              = l10n.GetString("window-qr-title", TranslationService.Args("plugin", KitchenDisplaySystemPlugin.PLUGIN_NAME));
 
             // pictureBoxQr
             string localIP = KitchenDisplaySystemPlugin.GetLocalIPAddress();
@@ -236,7 +226,7 @@ namespace KitchenDisplaySystem
             pictureBoxQr.SizeMode  = PictureBoxSizeMode.CenterImage;
             pictureBoxQr.BackColor = Color.White;
             pictureBoxQr.Bounds    = new Rectangle(paddingX, paddingY, BARCODE_WIDTH, BARCODE_HEIGHT);
-            pictureBoxQr.Image     = getQRImgae(localIP, localPort);
+            pictureBoxQr.Image     = GetQRImage(localIP, localPort);
             pictureBoxQr.Click     += new System.EventHandler(QrClick);
 
             // addressLabel
@@ -282,7 +272,7 @@ namespace KitchenDisplaySystem
             pluginButtons.CloseSettingsForm();
         }
 
-        private Image getQRImgae(string ip, int port)
+        private Image GetQRImage(string ip, int port)
         {
             // The encoded text has the form {"ip":"address", "port": number}; the doubled braces
             // in the interpolated string produce literal braces.
