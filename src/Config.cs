@@ -103,15 +103,15 @@ namespace KitchenDisplaySystem
 					}
 				}
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
-				if (ex2 is FileNotFoundException)
+				if (ex is FileNotFoundException)
 				{
 					KdsLog.Info("Настройки", "Файла настроек ещё нет — будет создан с настройками по умолчанию.");
 				}
 				else
 				{
-					KdsLog.Error("Настройки", "Не удалось загрузить настройки плагина, используются настройки по умолчанию", ex2);
+					KdsLog.Error("Настройки", "Не удалось загрузить настройки плагина, используются настройки по умолчанию", ex);
 				}
 				// Any failure, including a missing file, becomes a plain Exception so the
 				// constructor falls back to Save; the original exception is only logged.

@@ -66,31 +66,31 @@ namespace KitchenDisplaySystem
 			{
 				// A null settings object counts as enabled with DefaultDsn, because
 				// settings?.Enabled == false is false for null.
-				string text = (string.IsNullOrWhiteSpace(settings?.Dsn) ? DefaultDsn : settings.Dsn.Trim());
-				if (settings?.Enabled == false || string.IsNullOrWhiteSpace(text))
+				string dsn = (string.IsNullOrWhiteSpace(settings?.Dsn) ? DefaultDsn : settings.Dsn.Trim());
+				if (settings?.Enabled == false || string.IsNullOrWhiteSpace(dsn))
 				{
 					KdsLog.Info("Старт", "Отправка ошибок в GlitchTip выключена (нет DSN или ErrorReporting.Enabled = false).");
 					return;
 				}
-				Uri uri = new Uri(text);
-				string text2 = uri.UserInfo.Split(':')[0];
-				string text3 = uri.AbsolutePath.Trim('/').Split('/').Last();
-				if (string.IsNullOrEmpty(text2) || string.IsNullOrEmpty(text3))
+				Uri uri = new Uri(dsn);
+				string publicKey = uri.UserInfo.Split(':')[0];
+				string projectId = uri.AbsolutePath.Trim('/').Split('/').Last();
+				if (string.IsNullOrEmpty(publicKey) || string.IsNullOrEmpty(projectId))
 				{
 					KdsLog.Warn("Старт", "DSN для GlitchTip задан неверно, отправка ошибок выключена.");
 					return;
 				}
 				// Adds TLS 1.2 to the process-wide protocol set without removing the ones already
 				// enabled.
-				ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls12;
+				ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
 				httpClient = new HttpClient
 				{
 					Timeout = TimeSpan.FromSeconds(10.0)
 				};
-				storeUri = new Uri(uri.Scheme + "://" + uri.Authority + "/api/" + text3 + "/store/");
-				authHeader = "Sentry sentry_version=7, sentry_client=kds-plugin/" + KdsLog.PluginVersion + ", sentry_key=" + text2;
+				storeUri = new Uri(uri.Scheme + "://" + uri.Authority + "/api/" + projectId + "/store/");
+				authHeader = "Sentry sentry_version=7, sentry_client=kds-plugin/" + KdsLog.PluginVersion + ", sentry_key=" + publicKey;
 				hostTags = CollectHostTags();
-				KdsLog.Info("Старт", "Ошибки отправляются в GlitchTip: " + uri.Host + ", проект " + text3 + ".");
+				KdsLog.Info("Старт", "Ошибки отправляются в GlitchTip: " + uri.Host + ", проект " + projectId + ".");
 			}
 			catch (Exception ex)
 			{
@@ -134,10 +134,10 @@ namespace KitchenDisplaySystem
 			DateTime utcNow = DateTime.UtcNow;
 			lock (Sync)
 			{
-				DateTime value;
+				DateTime lastSent;
 				// The comparison is strict: an error sent at 12:00 is dropped at 12:09 and allowed
 				// again from 12:10 if the hourly cap permits.
-				if (LastSentByFingerprint.TryGetValue(fingerprint, out value) && utcNow - value < SameErrorInterval)
+				if (LastSentByFingerprint.TryGetValue(fingerprint, out lastSent) && utcNow - lastSent < SameErrorInterval)
 				{
 					return false;
 				}
@@ -164,7 +164,7 @@ namespace KitchenDisplaySystem
 		// с цепочкой вложенных исключений; `in_app` отмечает кадры плагина.
 		private static string BuildEvent(string area, string message, Exception ex)
 		{
-			var value = new Dictionary<string, object>
+			var sentryEvent = new Dictionary<string, object>
 			{
 				["event_id"] = Guid.NewGuid().ToString("N"),
 				["timestamp"] = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"),
@@ -188,31 +188,31 @@ namespace KitchenDisplaySystem
 				var values = new List<object>();
 				// At most five exceptions are taken, from the outer one inward; Reverse then puts
 				// the innermost first and the outermost last.
-				for (Exception ex2 = ex; ex2 != null && values.Count < 5; ex2 = ex2.InnerException)
+				for (Exception current = ex; current != null && values.Count < 5; current = current.InnerException)
 				{
 					values.Add(new Dictionary<string, object>
 					{
-						["type"] = ex2.GetType().FullName,
-						["value"] = ex2.Message,
+						["type"] = current.GetType().FullName,
+						["value"] = current.Message,
 						["stacktrace"] = new Dictionary<string, object>
 						{
-							["frames"] = BuildFrames(ex2)
+							["frames"] = BuildFrames(current)
 						}
 					});
 				}
 				values.Reverse();
-				value["exception"] = new Dictionary<string, object>
+				sentryEvent["exception"] = new Dictionary<string, object>
 				{
 					["values"] = values
 				};
 				// The full ToString text keeps inner exceptions beyond the five listed and their
 				// stack traces.
-				value["extra"] = new Dictionary<string, object>
+				sentryEvent["extra"] = new Dictionary<string, object>
 				{
 					["full"] = ex.ToString()
 				};
 			}
-			return JsonConvert.SerializeObject(value);
+			return JsonConvert.SerializeObject(sentryEvent);
 		}
 
 		private static List<object> BuildFrames(Exception ex)
@@ -225,25 +225,25 @@ namespace KitchenDisplaySystem
 			{
 				return list;
 			}
-			foreach (StackFrame item in frames.Reverse())
+			foreach (StackFrame frame in frames.Reverse())
 			{
-				MethodBase method = item.GetMethod();
-				string text = (method?.DeclaringType?.FullName) ?? "?";
-				var dictionary = new Dictionary<string, object>
+				MethodBase method = frame.GetMethod();
+				string module = (method?.DeclaringType?.FullName) ?? "?";
+				var frameData = new Dictionary<string, object>
 				{
 					["function"] = (method?.Name) ?? "?",
-					["module"] = text,
-					["in_app"] = text.StartsWith("KitchenDisplaySystem", StringComparison.Ordinal)
+					["module"] = module,
+					["in_app"] = module.StartsWith("KitchenDisplaySystem", StringComparison.Ordinal)
 				};
-				string fileName = item.GetFileName();
+				string fileName = frame.GetFileName();
 				if (!string.IsNullOrEmpty(fileName))
 				{
-					dictionary["filename"] = Path.GetFileName(fileName);
+					frameData["filename"] = Path.GetFileName(fileName);
 					// File and line are added only when the frame carries a file name, which
 					// requires symbol information.
-					dictionary["lineno"] = item.GetFileLineNumber();
+					frameData["lineno"] = frame.GetFileLineNumber();
 				}
-				list.Add(dictionary);
+				list.Add(frameData);
 			}
 			return list;
 		}
@@ -275,12 +275,11 @@ namespace KitchenDisplaySystem
 				{
 					request.Headers.TryAddWithoutValidation("X-Sentry-Auth", authHeader);
 					request.Content = new StringContent(payload, Encoding.UTF8, "application/json");
-					HttpResponseMessage httpResponseMessage = await httpClient.SendAsync(request).ConfigureAwait(continueOnCapturedContext: false);
-					using (httpResponseMessage)
+					using (HttpResponseMessage response = await httpClient.SendAsync(request).ConfigureAwait(false))
 					{
-						if (!httpResponseMessage.IsSuccessStatusCode)
+						if (!response.IsSuccessStatusCode)
 						{
-							KdsLog.Warn("Ошибка", string.Format("GlitchTip не принял ошибку: HTTP {0}.", (int)httpResponseMessage.StatusCode));
+							KdsLog.Warn("Ошибка", string.Format("GlitchTip не принял ошибку: HTTP {0}.", (int)response.StatusCode));
 						}
 					}
 				}
@@ -294,16 +293,16 @@ namespace KitchenDisplaySystem
 		// Ресторан и терминал кассы; пустые значения отбрасываются.
 		private static Dictionary<string, string> CollectHostTags()
 		{
-			var dictionary = new Dictionary<string, string>();
+			var tags = new Dictionary<string, string>();
 			try
 			{
 				var hostRestaurant = PluginContext.Operations.GetHostRestaurant();
-				dictionary["restaurant"] = hostRestaurant?.Name;
+				tags["restaurant"] = hostRestaurant?.Name;
 				if (hostRestaurant != null)
 				{
 					if (hostRestaurant.CrmId.HasValue)
 					{
-						dictionary["crm_id"] = hostRestaurant.CrmId.ToString();
+						tags["crm_id"] = hostRestaurant.CrmId.ToString();
 					}
 				}
 			}
@@ -312,14 +311,14 @@ namespace KitchenDisplaySystem
 			}
 			try
 			{
-				dictionary["terminal"] = PluginContext.Operations.GetHostTerminal()?.Name;
+				tags["terminal"] = PluginContext.Operations.GetHostTerminal()?.Name;
 			}
 			catch
 			{
 			}
 			// Names that are null because the restaurant or terminal is absent, or whose lookup
 			// threw, leave no tag.
-			return dictionary.Where((KeyValuePair<string, string> t) => !string.IsNullOrEmpty(t.Value)).ToDictionary((KeyValuePair<string, string> t) => t.Key, (KeyValuePair<string, string> t) => t.Value);
+			return tags.Where(t => !string.IsNullOrEmpty(t.Value)).ToDictionary(t => t.Key, t => t.Value);
 		}
 	}
 }
