@@ -823,7 +823,7 @@ namespace KitchenDisplaySystem
             // Null settings at any level or a blank login fall back to a built-in default. A
             // configured login is trimmed.
             string login = config.data?.IikoServer?.Login;
-            return !string.IsNullOrWhiteSpace(login) ? login.Trim() : "kds";
+            return !string.IsNullOrWhiteSpace(login) ? login.Trim() : Config.IikoServerSettings.DefaultLogin;
         }
 
         private string GetPassword()
@@ -831,7 +831,7 @@ namespace KitchenDisplaySystem
             // Unlike the login, the password is not trimmed, and only an empty value falls back,
             // so a password made of spaces is used as it is.
             string password = config.data?.IikoServer?.Password;
-            return !string.IsNullOrEmpty(password) ? password : "kds";
+            return !string.IsNullOrEmpty(password) ? password : Config.IikoServerSettings.DefaultPassword;
         }
 
         /// <summary>
@@ -856,10 +856,10 @@ namespace KitchenDisplaySystem
             foreach (string path in GetCashConfigCandidates())
             {
                 candidates.Add(path);
-                string configured2 = TryReadServerUrl(path);
-                if (configured2 != null)
+                string fromCashConfig = TryReadServerUrl(path);
+                if (fromCashConfig != null)
                 {
-                    cashServerUrl = NormalizeServerUrl(configured2);
+                    cashServerUrl = NormalizeServerUrl(fromCashConfig);
                     KdsLog.Info("iikoServer", "Адрес iikoServer " + cashServerUrl + " взят из настроек кассы " + path + ".");
                     return cashServerUrl;
                 }
@@ -904,10 +904,10 @@ namespace KitchenDisplaySystem
                     }
                 }
             }
-            string serverless = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "iiko", "CashServer", CashConfigFileName);
-            if (seen.Add(serverless))
+            string appDataCandidate = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "iiko", "CashServer", CashConfigFileName);
+            if (seen.Add(appDataCandidate))
             {
-                yield return serverless;
+                yield return appDataCandidate;
             }
         }
 
@@ -1030,10 +1030,7 @@ namespace KitchenDisplaySystem
                 {
                     return;
                 }
-                if (recipeCache.TryGetValue(node.Value, out CacheEntry entry))
-                {
-                    recipeCache.Remove(node.Value);
-                }
+                recipeCache.Remove(node.Value);
                 recipeCacheAccessOrder.RemoveLast();
             }
         }
