@@ -20,8 +20,6 @@ namespace KitchenDisplaySystem
 
         public KitchenSocketServer(TranslationService l10n, Config config)
         {
-            var ts = PluginContext.Operations.GetHostTerminalSettings();
-
             httpServer = new KitchenHttpServer(
                 l10n,
                 config);

@@ -31,7 +31,7 @@ namespace KitchenDisplaySystem
         /// These extensions mark asset requests. A missing file with one of them gets 404 instead
         /// of index.html, so a lost script or image is never answered with the HTML page.
         /// </summary>
-        private static readonly HashSet<string> SpaFallbackExtensions = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        private static readonly HashSet<string> AssetExtensions = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
             ".js", ".css", ".png", ".jpg", ".jpeg", ".svg", ".ico", ".json", ".map", ".woff", ".woff2", ".ttf", ".wav", ".ftl"
         };
@@ -212,7 +212,7 @@ namespace KitchenDisplaySystem
                 return null;
             if (File.Exists(combined))
                 return combined;
-            if (!SpaFallbackExtensions.Contains(Path.GetExtension(relativePath)))
+            if (!AssetExtensions.Contains(Path.GetExtension(relativePath)))
             {
                 // SPA fallback: все маршруты Vue отдают index.html
                 var indexPath = Path.Combine(rootPath, "index.html");

@@ -143,10 +143,10 @@ namespace KitchenDisplaySystem
                 // The translated text receives the port and the full script path as arguments.
                 PluginContext.Operations.AddNotificationMessage(
                     l10n.GetString(key, TranslationService.Args(
-                        "plugin",            "KitchenDisplaySystem",
+                        "plugin",            KitchenDisplaySystemPlugin.PLUGIN_NAME,
                         "port",   port.ToString(),
                         "script", PortsScriptPath)),
-                    "KitchenDisplaySystem");
+                    KitchenDisplaySystemPlugin.PLUGIN_NAME);
             }
             catch (Exception ex)
             {
